@@ -40,7 +40,7 @@ namespace BrateRio
             {
                 if (File.Exists(Path.Combine(job, "cancel"))) cancel.Cancel();
             }, null, 0, 100))
-            using (PatchEngine engine = new PatchEngine(root, new Uri("https://game-service.example")))
+            using (PatchEngine engine = new PatchEngine(root, new Uri("https://playserver.example")))
             {
                 try
                 {

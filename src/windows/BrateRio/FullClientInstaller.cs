@@ -69,8 +69,8 @@ namespace BrateRio { public static class FullClientInstaller {
       string baseName=x.Split(new char[]{'.'})[0];
       return System.Text.RegularExpressions.Regex.IsMatch(baseName,@"^(CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])$",System.Text.RegularExpressions.RegexOptions.IgnoreCase);
      })||rel.StartsWith("/")||!names.Add(rel)||((entry.ExternalAttributes>>16)&61440)==0xa000)throw new PatchFailure("Path archive ditolak.");
-     string fullPath=Path.GetFullPath(Path.Combine(staging,rel.Replace('/','\\')));
-     if(!fullPath.StartsWith(staging+"\\",StringComparison.OrdinalIgnoreCase)||fullPath.Length>245||entry.Length>512L*1024*1024)throw new PatchFailure("Path/saiz fail tidak disokong.");
+     string fullPath=Path.GetFullPath(Path.Combine(staging,rel.Replace('/',Path.DirectorySeparatorChar)));
+     if(!fullPath.StartsWith(staging+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)||fullPath.Length>245||entry.Length>512L*1024*1024)throw new PatchFailure("Path/saiz fail tidak disokong.");
      done+=entry.Length;if(done>unpacked)throw new PatchFailure("Archive melebihi had ekstrak.");
      Directory.CreateDirectory(Path.GetDirectoryName(fullPath));
      using(var source=entry.Open())using(var target=File.Create(fullPath))await source.CopyToAsync(target,1<<16,ct).ConfigureAwait(false);

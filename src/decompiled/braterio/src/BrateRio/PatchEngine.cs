@@ -42,8 +42,8 @@ namespace BrateRio {
         }
         string Target(string relative) {
             if (!SafePath(relative)) throw new PatchFailure("Path patch tidak selamat.");
-            string path = Path.GetFullPath(Path.Combine(root, relative.Replace('/', '\\')));
-            if (!path.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase) || path.Length > 240) throw new PatchFailure("Path client terlalu panjang atau tidak sah.");
+            string path = Path.GetFullPath(Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar)));
+            if (!path.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || path.Length > 240) throw new PatchFailure("Path client terlalu panjang atau tidak sah.");
             NoLinks(path);
             return path;
         }
