@@ -9,7 +9,8 @@ if ! command -v mono >/dev/null; then
 fi
 mkdir -p cert
 if [ ! -f cert/server.crt ] || [ ! -f cert/server.key ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=playserver.example" \
+  # a subject of its own, so that Mono's store, which files certificates by subject, does not drop it for an older one
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=DORVOLIN stand-in $(date +%s%N)" \
     -addext "subjectAltName=DNS:playserver.example,DNS:portal.example,DNS:download.portal.example" \
     -keyout cert/server.key -out cert/server.crt
 fi
