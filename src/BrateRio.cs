@@ -309,7 +309,9 @@ namespace BrateRio
                     timeout.CancelAfter(5000);
                     while (offset < data.Length)
                     {
-                        int read = await client.GetStream().ReadAsync(data, offset, data.Length - offset, timeout.Token);
+                        var reading = client.GetStream().ReadAsync(data, offset, data.Length - offset, timeout.Token);
+                        if (await Task.WhenAny(reading, Task.Delay(-1, timeout.Token)) != reading) timeout.Token.ThrowIfCancellationRequested();
+                        int read = await reading;
                         if (read == 0) throw new PatchFailure("Gateway game belum sedia.");
                         offset += read;
                     }
