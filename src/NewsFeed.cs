@@ -1,25 +1,8 @@
 using System;
-using System.Net.Http;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO.Compression;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Web;
 using System.Web.Script.Serialization;
-using System.Net.NetworkInformation;
-using System.Windows;
-using System.Windows.Interop;
-using System.Windows.Media.Effects;
-using System.Windows.Media.Animation;
-using System.Windows.Documents;
-using System.Windows.Threading;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using Microsoft.Win32;
-using System.Diagnostics.Eventing.Reader;
-using System.Security.Principal;
 
 namespace BrateRio
 {
