@@ -213,8 +213,7 @@ namespace BrateRio
             try
             {
                 if (!File.Exists(Path.Combine(root, "System", "CS.exe"))) { state = "install"; E<Button>("Primary").Content = "INSTALL CLIENT"; Text("ClientState", "Full client akan dimuat turun daripada Cloudflare R2."); return; }
-                var value = await engine.CheckAsync(new Progress<PatchProgress>(Progress), operation.Token);
-                Ready(value);
+                Ready(await engine.CheckAsync(new Progress<PatchProgress>(Progress), operation.Token));
             }
             catch (Exception error) { Failed(error); }
             finally { End(); }

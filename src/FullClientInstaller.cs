@@ -22,8 +22,7 @@ namespace BrateRio { public static class FullClientInstaller {
    if(uri.Scheme!="https"||uri.Host!="download.portal.example"||!Regex.IsMatch(hash,"^[a-f0-9]{64}$")||size<1||size>4294967296L||unpacked<1||unpacked>8589934592L)throw new PatchFailure("Manifest installer tidak sah.");
    string downloadDir=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"BrateRio","downloads");Directory.CreateDirectory(downloadDir);
    string zip=Path.Combine(downloadDir,hash+".zip");
-   string root7=Path.GetPathRoot(root);
-   if(new DriveInfo(root7).AvailableFreeSpace<unpacked+size+100L*1024*1024)throw new PatchFailure("Ruang disk tidak mencukupi untuk full client.");
+   if(new DriveInfo(Path.GetPathRoot(root)).AvailableFreeSpace<unpacked+size+100L*1024*1024)throw new PatchFailure("Ruang disk tidak mencukupi untuk full client.");
    await DownloadArchive(http,uri,zip,hash,size,progress,ct).ConfigureAwait(false);
    await ExtractToClient(zip,root,unpacked,progress,ct).ConfigureAwait(false);
   }
@@ -67,8 +66,8 @@ namespace BrateRio { public static class FullClientInstaller {
      if(parts.Any(x=>{
       if(x.Length==0||x=="."||x==".."||x.EndsWith(".")||x.EndsWith(" ")||x.IndexOfAny(Path.GetInvalidFileNameChars())>=0)return true;
       string baseName=x.Split(new char[]{'.'})[0];
-      return System.Text.RegularExpressions.Regex.IsMatch(baseName,@"^(CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])$",System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-     })||rel.StartsWith("/")||!names.Add(rel)||((entry.ExternalAttributes>>16)&61440)==0xa000)throw new PatchFailure("Path archive ditolak.");
+      return Regex.IsMatch(baseName,@"^(CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])$",RegexOptions.IgnoreCase);
+     })||rel.StartsWith("/")||!names.Add(rel)||((entry.ExternalAttributes>>16)&0xF000)==0xa000)throw new PatchFailure("Path archive ditolak.");
      string fullPath=Path.GetFullPath(Path.Combine(staging,rel.Replace('/',Path.DirectorySeparatorChar)));
      if(!fullPath.StartsWith(staging+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)||fullPath.Length>245||entry.Length>512L*1024*1024)throw new PatchFailure("Path/saiz fail tidak disokong.");
      done+=entry.Length;if(done>unpacked)throw new PatchFailure("Archive melebihi had ekstrak.");

@@ -24,7 +24,7 @@ namespace BrateRio
             if (root == null || !root.TryGetValue("news", out news) || !(news is System.Collections.IEnumerable))
                 throw new FormatException("Respons berita tidak sah.");
             var list = new List<NewsEntry>();
-            foreach (var item in ((System.Collections.IEnumerable)news).Cast<object>())
+            foreach (var item in (System.Collections.IEnumerable)news)
             {
                 var d = item as Dictionary<string, object>;
                 if (d == null || !d.ContainsKey("title") || !d.ContainsKey("body"))
